@@ -17,7 +17,6 @@ namespace AutoPlex10
     using System.Security.Cryptography.X509Certificates;
     using System.Threading;
     using System.Threading.Tasks;
-    using System.Windows.Forms;
     using Newtonsoft.Json;
     using Newtonsoft.Json.Linq;
     using Buffer = System.Buffer;

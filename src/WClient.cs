@@ -16,7 +16,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
-using System.Windows.Forms;
 using Buffer = System.Buffer;
 using System.Threading;
 using System.Runtime.InteropServices;
