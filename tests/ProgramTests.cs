@@ -41,9 +41,9 @@ public class ProgramTests : IDisposable
         }
     }
 
-    Run Start(string file, string workingDirectory, params (string, string)[] environment)
+    Run Start(string file, string args, string workingDirectory, params (string, string)[] environment)
     {
-        var info = new ProcessStartInfo(file, "5080") { RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = workingDirectory };
+        var info = new ProcessStartInfo(file, args) { RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = workingDirectory };
         info.Environment["XDG_DATA_HOME"] = data;
         info.Environment["AUTOPLEX_RELAY_URL"] = "ws://" + Relay;
         foreach (var (name, value) in environment)
@@ -58,7 +58,7 @@ public class ProgramTests : IDisposable
     // The program beside the tests, with the companion stand-in and the placeholder zip, or a copy
     // in a folder of its own; a copy finds TenPlay.exe in its working directory.
     Run StartProgram(string folder = null, string workingDirectory = null, params (string, string)[] environment) =>
-        Start(Path.Combine(folder ?? Built, "AutoPlex10"), workingDirectory ?? Built, environment);
+        Start(Path.Combine(folder ?? Built, "AutoPlex10"), "", workingDirectory ?? Built, environment);
 
     static string CopyProgram(byte[] zip)
     {
@@ -72,7 +72,7 @@ public class ProgramTests : IDisposable
 
     Run StartRelay()
     {
-        var relay = Start(Path.Combine(Built, "Relay"), Built);
+        var relay = Start(Path.Combine(Built, "Relay"), "5080", Built);
         relay.WaitFor("listening");
         return relay;
     }
