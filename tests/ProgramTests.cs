@@ -77,6 +77,15 @@ public class ProgramTests : IDisposable
         return relay;
     }
 
+    // The relay stand-in, and the program whose companion follows alice through it.
+    Run StartFollowingAlice()
+    {
+        StartRelay();
+        var program = StartProgram(null, null, ("TENPLAY_USER_ID", "alice"));
+        program.WaitFor("웹소켓 연결 성공!");
+        return program;
+    }
+
     static string Send(HttpMethod method, string userId, string body = "") =>
         Http.Send(new HttpRequestMessage(method, "http://" + Relay + userId) { Content = new StringContent(body) }).Content.ReadAsStringAsync().Result.Trim();
 
@@ -142,9 +151,7 @@ public class ProgramTests : IDisposable
     [Fact]
     public void FollowForwardsEachMessageToTheCompanion()
     {
-        StartRelay();
-        var program = StartProgram(null, null, ("TENPLAY_USER_ID", "alice"));
-        program.WaitFor("웹소켓 연결 성공!");
+        var program = StartFollowingAlice();
         // The large message arrives in several fragments.
         string small = "{\"n\":1}", large = "{\"text\":\"" + string.Concat(Enumerable.Repeat("가나다", 1000)) + "\"}";
         Assert.Equal("1", Send(HttpMethod.Post, "alice", small));
@@ -156,9 +163,7 @@ public class ProgramTests : IDisposable
     [Fact]
     public void MessageThatIsNotJsonStopsForwarding()
     {
-        StartRelay();
-        var program = StartProgram(null, null, ("TENPLAY_USER_ID", "alice"));
-        program.WaitFor("웹소켓 연결 성공!");
+        var program = StartFollowingAlice();
         Send(HttpMethod.Post, "alice", "not json");
         program.WaitFor("메시지 수신 오류");
         Assert.Equal("1", Send(HttpMethod.Post, "alice", "{\"n\":2}"));
