@@ -34,8 +34,9 @@ while (true)
         continue;
     }
 
-    var body = new MemoryStream();
-    await context.Request.InputStream.CopyToAsync(body);
+    var stream = new MemoryStream();
+    await context.Request.InputStream.CopyToAsync(stream);
+    var body = stream.ToArray();
     int reached = 0;
     foreach (var (follower, id) in followers)
     {
@@ -44,7 +45,7 @@ while (true)
         if (context.Request.HttpMethod == "DELETE")
             await follower.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "relay closed", CancellationToken.None);
         else
-            await follower.SendAsync(body.ToArray(), WebSocketMessageType.Text, true, CancellationToken.None);
+            await follower.SendAsync(body, WebSocketMessageType.Text, true, CancellationToken.None);
         reached++;
     }
     using (var writer = new StreamWriter(context.Response.OutputStream))
