@@ -26,6 +26,7 @@ _ = Task.Run(async () =>
 {
     var buffer = new byte[8192];
     var message = new MemoryStream();
+    var stdout = Console.OpenStandardOutput();
     while (true)
     {
         var result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
@@ -34,7 +35,8 @@ _ = Task.Run(async () =>
         message.Write(buffer, 0, result.Count);
         if (result.EndOfMessage)
         {
-            Console.WriteLine("TenPlay: " + Encoding.UTF8.GetString(message.ToArray()));
+            // One write, so that the program's output on the same pipe can't split the line.
+            stdout.Write(Encoding.UTF8.GetBytes("TenPlay: " + Encoding.UTF8.GetString(message.ToArray()) + "\n"));
             message.SetLength(0);
         }
     }
