@@ -109,7 +109,7 @@ namespace AutoPlex10
                     // 올바른 UTF-8 문자열 변환
                     string receivedMessage = Encoding.UTF8.GetString(messageBuffer.ToArray());
 
-                    // Invalid JSON throws here, the catch logs it, and the receive loop stops.
+                    // Invalid JSON throws here, the catch logs it, and the message is skipped.
                     var jo = JObject.Parse(receivedMessage);
 
                     // The original bytes are forwarded unchanged; with no open local connection
@@ -122,7 +122,8 @@ namespace AutoPlex10
                 catch (Exception ex)
                 {
                     Console.WriteLine("메시지 수신 오류: " + ex.Message);
-                    break;
+                    if (!(ex is JsonReaderException))
+                        break;
                 }
             }
         }

@@ -161,14 +161,14 @@ public class ProgramTests : IDisposable
     }
 
     [Fact]
-    public void MessageThatIsNotJsonStopsForwarding()
+    public void MessageThatIsNotJsonIsSkipped()
     {
         var program = StartFollowingAlice();
         Send(HttpMethod.Post, "alice", "not json");
         program.WaitFor("메시지 수신 오류");
         Assert.Equal("1", Send(HttpMethod.Post, "alice", "{\"n\":2}"));
-        Thread.Sleep(500);
-        Assert.DoesNotContain("{\"n\":2}", program.End());
+        program.WaitFor("TenPlay: {\"n\":2}");
+        program.End();
     }
 
     [Fact]
