@@ -2,7 +2,8 @@
  * Connects to a remote WebSocket relay at a URL built from the static userId, then relays each
  * complete text message it receives to the local socket held by ApiLocalServer. initWebSock owns
  * the connection: it connects, starts ReceiveMessagesAsync on the thread pool with the same
- * client, and keeps running until the socket leaves the Open state, then closes and disposes it.
+ * client, and keeps running until the socket leaves the Open state and a received close is
+ * answered, then closes and disposes it.
  * userId must be set before initWebSock is called, since it is read once to build the URL.
  */
 using System;
@@ -49,9 +50,9 @@ namespace AutoPlex10
                     // 메시지 수신을 위한 비동기 작업 시작
                     _ = Task.Run(() => ReceiveMessagesAsync(client));
 
-                    // Spins without awaiting until the state changes, which keeps the using block,
-                    // and so the socket, alive while the receive task runs.
-                    while (client.State == WebSocketState.Open)
+                    // Spins without awaiting until the state changes and the receive task has answered
+                    // a close, which keeps the using block, and so the socket, alive while it runs.
+                    while (client.State == WebSocketState.Open || client.State == WebSocketState.CloseReceived)
                     {
 
                     }
