@@ -65,11 +65,12 @@ namespace AutoPlex10
 
                     Console.WriteLine("[INFO] ms-playwright.zip 압축 해제 중...");
                     // Unpacked beside the folder and moved in whole, so a failed unpacking leaves none.
-                    if (Directory.Exists(targetDir + ".tmp"))
-                        Directory.Delete(targetDir + ".tmp", true);
-                    Directory.CreateDirectory(targetDir + ".tmp");
-                    ZipFile.ExtractToDirectory(zipFile, targetDir + ".tmp");
-                    Directory.Move(targetDir + ".tmp", targetDir);
+                    string unpackDir = targetDir + ".tmp";
+                    if (Directory.Exists(unpackDir))
+                        Directory.Delete(unpackDir, true);
+                    Directory.CreateDirectory(unpackDir);
+                    ZipFile.ExtractToDirectory(zipFile, unpackDir);
+                    Directory.Move(unpackDir, targetDir);
                     Console.WriteLine("[SUCCESS] 압축 해제 완료!");
                 }
                 else
