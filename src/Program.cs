@@ -19,7 +19,6 @@ namespace AutoPlex10
     using System.Threading.Tasks;
     using Newtonsoft.Json;
     using Newtonsoft.Json.Linq;
-    using Buffer = System.Buffer;
 
     internal static class Program
     {

@@ -17,7 +17,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
-using Buffer = System.Buffer;
 using System.Threading;
 using System.Runtime.InteropServices;
 using System.Text.Json;
