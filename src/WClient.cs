@@ -110,7 +110,7 @@ namespace AutoPlex10
                     string receivedMessage = Encoding.UTF8.GetString(messageBuffer.ToArray());
 
                     // Invalid JSON throws here, the catch logs it, and the message is skipped.
-                    var jo = JObject.Parse(receivedMessage);
+                    JObject.Parse(receivedMessage);
 
                     // The original bytes are forwarded unchanged; with no open local connection
                     // the message is only logged.
