@@ -36,7 +36,7 @@ namespace AutoPlex10
 
         public static async Task initWebSock()
         {
-            string serverUrl = (Environment.GetEnvironmentVariable("AUTOPLEX_RELAY_URL") ?? "wss://api.relay-service.example/autoplexfollow/") + WClient.userId;
+            string serverUrl = (Environment.GetEnvironmentVariable("AUTOPLEX_RELAY_URL") ?? "wss://api.relay-service.example/autoplexfollow/") + userId;
             using (client = new ClientWebSocket())
             {
                 try
